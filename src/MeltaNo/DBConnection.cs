@@ -347,7 +347,7 @@ namespace MeltaNo
 				query = "insert into config (section, name, `value`, app) values ('"+ MySqlHelper.EscapeString(section) + "','" + MySqlHelper.EscapeString(name) + "','" + MySqlHelper.EscapeString(value ?? "") + "','" + MySqlHelper.EscapeString(app) + "') on duplicate key update `value`=values(`value`)";
 			}else{
 				if (where != "" && where != null) {
-					where = " WHERE " + MySqlHelper.EscapeString(where);
+					where = " WHERE " + where;
 				}
 				query = "update " + table + " SET " + column + " = '" + MySqlHelper.EscapeString(value ?? "") + "'" + where;
 				}
@@ -471,6 +471,7 @@ namespace MeltaNo
                 {
                     throw;
                 }
+                CloseConnection();
             }
        }
     }

@@ -45,8 +45,8 @@ namespace MeltaNo
 
         public static void Log(string logValue, LogLevel level = LogLevel.Info)
         {
-            // Fails only when both are empty, so setting just one passes the check.
-            if (logPath == "" && fileName == "")
+            // Fails when either is empty.
+            if (logPath == "" || fileName == "")
             {
 				throw new Exception("logpath and filename have not been declared. Call Logger.setup() before Logger.Log().");
             }

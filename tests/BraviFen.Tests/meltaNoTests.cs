@@ -63,6 +63,9 @@ namespace BraviFen.Tests
             db.Query("insert into patient_temp (hl7message) values ('old')");
             db.updateConfig("patient_temp.hl7message", "MSH|new", "hl7message is not null");
             Assert.Equal("MSH|new", db.selectConfig("patient_temp.hl7message", ""));
+            // A where clause is SQL as given, quoted literals included.
+            db.updateConfig("patient_temp.hl7message", "MSH|newer", "hl7message = 'MSH|new'");
+            Assert.Equal("MSH|newer", db.selectConfig("patient_temp.hl7message", ""));
         }
 
         [Fact]
