@@ -22,7 +22,7 @@ namespace BraviFen
                 // Candidate count 1 returns at most one match; its index points into
                 // comparisonFmds, which has the same order as patient_ids.
                 IdentifyResult identifyResult = Comparison.Identify(Fmd.DeserializeXml(testFmd), 0, comparisonFmds, Program.sensitivity, 1);
-                if (identifyResult.Indexes.Length.ToString() != "0")
+                if (identifyResult.Indexes.Length != 0)
                 {
                     return new scanResult(true, patient_ids[identifyResult.Indexes[0][0]]);
 
@@ -59,7 +59,7 @@ namespace BraviFen
 
                     return new enrollmentResult(enrollmentResult.enrollmentStatus.success, Fmd.SerializeXml(result.Data), null, "Fingerprint successfully enrolled");
                 
-                }else if ((int) result.ResultCode == 96076079){ //MORE_DATA_REQUIRED constant
+                }else if (result.ResultCode == Constants.ResultCode.MORE_DATA_REQUIRED){
                     // fmds now holds every sample so far and is returned for storage as
                     // fmd_construct.
                     return new enrollmentResult(enrollmentResult.enrollmentStatus.in_progress, null, fmds, "More fingerprint data required.");
