@@ -29,7 +29,7 @@ namespace BraviFen
             {
              // At end of input ReadLine returns null, which fails inside jsonParse and lands in
              // the catch below like malformed JSON.
-             phpCommand = (command)jsonParse<command>(Console.ReadLine());
+             phpCommand = jsonParse<command>(Console.ReadLine());
             }
             catch
             {
@@ -240,7 +240,7 @@ namespace BraviFen
         /// Throws on null input or malformed JSON; members absent from the JSON keep their default
         /// values.
         /// </summary>
-        private static object jsonParse<T>(string json)
+        private static T jsonParse<T>(string json)
         {
             using (MemoryStream stream = new MemoryStream(System.Text.Encoding.Unicode.GetBytes(json)))
             {
