@@ -133,7 +133,7 @@ namespace MeltaNo
 		/// dictionary. If the connection does not open as Connected, the dictionary has no keys, so
 		/// indexing a column throws KeyNotFoundException.
 		/// </summary>
-		public Dictionary<string, List<string>> Query(string query, int timeout = 10000)
+		public Dictionary<string, List<string>> Query(string query, int timeout = QueryTimeout)
         {
             bool isReturnResultExpected = Regex.IsMatch(query.ToUpper(), @"^\s?SELECT");
 
@@ -285,7 +285,7 @@ namespace MeltaNo
 		/// tableColumn has the form "table.column": "config.value" gives table "config" and column
 		/// "value". Returns "" when no row is found or the connection does not open.
 		/// </summary>
-		public string selectConfig(string tableColumn, string where, int timeout = 10000){
+		public string selectConfig(string tableColumn, string where, int timeout = QueryTimeout){
 
 			string table = tableColumn.Split('.')[0];
 			string column = tableColumn.Split('.')[1];
@@ -321,7 +321,7 @@ namespace MeltaNo
 		/// term starts with its key, has no spaces around '=', is single-quoted, and terms are
 		/// joined by " AND ". Other terms are ignored and values are lowercased.
 		/// </summary>
-		public void updateConfig(string tableColumn, string value, string where, int timeout = 10000){
+		public void updateConfig(string tableColumn, string value, string where, int timeout = QueryTimeout){
 			string table = tableColumn.Split('.')[0];
 			string column = tableColumn.Split('.')[1];
 			string query;
